@@ -523,7 +523,7 @@ namespace DalmeRo.Tray
                 log.WriteLine("===============================================================================\r\n");
 
                 var config = ConfigStore.Load();
-                if (config.Destination.Type != DestinationType.LocalHardDrive || 
+                if (config.Destination.Type != DestinationType.ExternalHardDrive || 
                     config.Destination.AuthorizedDrive == null || 
                     !config.Destination.AuthorizedDrive.HasValidHardwareId())
                 {

@@ -108,7 +108,7 @@ namespace DalmeRo.Tray
                 Color destColor = Color.OrangeRed;
                 if (cfg.Configured)
                 {
-                    if (cfg.Destination.Type == DestinationType.LocalAuthorizedDrive)
+                    if (cfg.Destination.Type == DestinationType.ExternalHardDrive)
                     {
                         AuthorizedDriveInfo ad = cfg.Destination.AuthorizedDrive;
                         if (ad != null && ad.HasValidHardwareId())

@@ -1,0 +1,68 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using DalmeRo.Common;
+using Xunit;
+
+// Registro do Mono, pasta de tarefas e pastas de unidade são compartilhados entre processos.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace DalmeRo.Tests
+{
+    /// <summary>
+    /// Ajudantes: pasta de saída dos programas, pastas temporárias e execução dos .exe sob mono.
+    /// </summary>
+    internal static class Host
+    {
+        public static readonly string Bin = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "bin"));
+
+        public static string NewDir()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "brineno_test_" + Guid.NewGuid().ToString("N").Substring(0, 8));
+            Directory.CreateDirectory(dir);
+            return dir;
+        }
+
+        /// <summary>Aponta a pasta de dados deste processo (e dos filhos) para uma pasta nova.</summary>
+        public static string UseNewDataDir()
+        {
+            string data = Path.Combine(NewDir(), "data");
+            Environment.SetEnvironmentVariable("BRINENO_BACKUP_DATA_DIR", data);
+            return data;
+        }
+
+        public static Process Start(string exe, string args, string workDir, IDictionary<string, string> env = null)
+        {
+            ProcessStartInfo psi = new ProcessStartInfo("mono", "\"" + exe + "\" " + args);
+            psi.UseShellExecute = false;
+            psi.WorkingDirectory = workDir;
+            if (env != null)
+                foreach (var kv in env) psi.EnvironmentVariables[kv.Key] = kv.Value;
+            return Process.Start(psi);
+        }
+
+        public static int Run(string exe, string args, string workDir, IDictionary<string, string> env = null)
+        {
+            using (Process p = Start(exe, args, workDir, env))
+            {
+                Assert.True(p.WaitForExit(120000), exe + " não terminou");
+                return p.ExitCode;
+            }
+        }
+
+        public static int Runner(string args, string workDir, IDictionary<string, string> env = null)
+        {
+            return Run(Path.Combine(Bin, AppConstants.RunnerExeName), args, workDir, env);
+        }
+
+        /// <summary>Config configurada com uma origem local habilitada.</summary>
+        public static BackupConfig ConfigWithSource(string sourcePath)
+        {
+            BackupConfig cfg = new BackupConfig();
+            cfg.Configured = true;
+            cfg.Sources.Add(new BackupSource { Path = sourcePath, DestinationSubfolder = "Dados" });
+            return cfg;
+        }
+    }
+}
