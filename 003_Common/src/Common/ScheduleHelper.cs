@@ -24,10 +24,10 @@ namespace DalmeRo.Common
             }
 
             string taskName = "BRINENO_Backup_Total_Daily";
-            string xml = BuildTaskXml(sched, runnerExePath);
             string tempXmlFile = Path.Combine(Path.GetTempPath(), "brineno_task_" + Guid.NewGuid().ToString("N") + ".xml");
             try
             {
+                string xml = BuildTaskXml(sched, runnerExePath);
                 File.WriteAllText(tempXmlFile, xml, Encoding.Unicode);
                 string args = string.Format("/create /tn \"{0}\" /xml \"{1}\" /f", taskName, tempXmlFile);
                 ProcessStartInfo psi = new ProcessStartInfo("schtasks.exe", args);
