@@ -1,0 +1,49 @@
+using System;
+using System.IO;
+using System.Threading;
+using DalmeRo.Common;
+using Microsoft.Win32;
+using Xunit;
+
+namespace DalmeRo.Tests
+{
+    /// <summary>Instalação silenciosa como processo, e o desinstalador da cópia instalada desfazendo-a.</summary>
+    public class InstallerTests
+    {
+        private const string RunKey = @"Software\Microsoft\Windows\CurrentVersion\Run";
+        private const string UninstallKey = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\" + AppConstants.UninstallRegKeyName;
+
+        [Fact]
+        public void SilentInstallThenUninstall()
+        {
+            string data = Host.UseNewDataDir();
+            string tasks = Path.Combine(Path.GetDirectoryName(data), "tasks");
+            Environment.SetEnvironmentVariable("SCHTASKS_STUB_DIR", tasks);
+            string install = Path.Combine(Path.GetDirectoryName(data), "Programa");
+
+            Assert.Equal(0, Host.Run(Path.Combine(Host.Bin, "BRINENO_Backup_Total_Setup.exe"),
+                "/S \"/DIR=" + install + "\" /TIME=07:45 /SERVERMODE /NODESKTOP /NOSTART", Path.GetTempPath()));
+
+            foreach (string exe in new[] { AppConstants.TrayExeName, AppConstants.RunnerExeName, AppConstants.UninstallExeName, "DalmeRo.Common.dll" })
+                Assert.True(File.Exists(Path.Combine(install, exe)), exe);
+            ScheduleConfig sched = ConfigStore.Load().Schedule;
+            Assert.Equal(new object[] { 7, 45, true }, new object[] { sched.Hour, sched.Minute, sched.RunAsSystem });
+            Assert.Contains("<StartBoundary>2026-01-01T07:45:00</StartBoundary>", File.ReadAllText(Path.Combine(tasks, AppConstants.ScheduledTaskName + ".xml")));
+            string uninstaller = Path.Combine(install, AppConstants.UninstallExeName);
+            using (RegistryKey run = Registry.LocalMachine.OpenSubKey(RunKey))
+                Assert.Equal("\"" + Path.Combine(install, AppConstants.TrayExeName) + "\"", run.GetValue(AppConstants.RegistryRunValueName));
+            using (RegistryKey key = Registry.LocalMachine.OpenSubKey(UninstallKey))
+                Assert.Equal("\"" + uninstaller + "\" /S", key.GetValue("QuietUninstallString"));
+
+            Assert.Equal(0, Host.Run(uninstaller, "/S /PURGE", Path.GetTempPath()));
+
+            Assert.False(File.Exists(Path.Combine(tasks, AppConstants.ScheduledTaskName + ".xml")));
+            using (RegistryKey run = Registry.LocalMachine.OpenSubKey(RunKey))
+                Assert.Null(run.GetValue(AppConstants.RegistryRunValueName));
+            Assert.Null(Registry.LocalMachine.OpenSubKey(UninstallKey));
+            Assert.False(Directory.Exists(data));
+            for (int i = 0; i < 40 && Directory.Exists(install); i++) Thread.Sleep(250);
+            Assert.False(Directory.Exists(install));
+        }
+    }
+}
