@@ -15,6 +15,8 @@ namespace DalmeRo.Tests
     /// </summary>
     internal static class Host
     {
+        public const string RunKey = @"Software\Microsoft\Windows\CurrentVersion\Run";
+
         public static readonly string Bin = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "bin"));
 
         public static string NewDir()
@@ -49,6 +51,13 @@ namespace DalmeRo.Tests
                 Assert.True(p.WaitForExit(120000), exe + " não terminou");
                 return p.ExitCode;
             }
+        }
+
+        /// <summary>O desinstalador apaga a própria pasta (cmd.exe) 2 s depois de terminar: espera até 10 s.</summary>
+        public static void AssertRemovedSoon(string dir)
+        {
+            for (int i = 0; i < 40 && Directory.Exists(dir); i++) System.Threading.Thread.Sleep(250);
+            Assert.False(Directory.Exists(dir));
         }
 
         public static int Runner(string args, string workDir, IDictionary<string, string> env = null)

@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Threading;
 using DalmeRo.Common;
 using Microsoft.Win32;
 using Xunit;
@@ -10,7 +9,6 @@ namespace DalmeRo.Tests
     /// <summary>Instalação silenciosa como processo, e o desinstalador da cópia instalada desfazendo-a.</summary>
     public class InstallerTests
     {
-        private const string RunKey = @"Software\Microsoft\Windows\CurrentVersion\Run";
         private const string UninstallKey = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\" + AppConstants.UninstallRegKeyName;
 
         [Fact]
@@ -30,7 +28,7 @@ namespace DalmeRo.Tests
             Assert.Equal(new object[] { 7, 45, true }, new object[] { sched.Hour, sched.Minute, sched.RunAsSystem });
             Assert.Contains("<StartBoundary>2026-01-01T07:45:00</StartBoundary>", File.ReadAllText(Path.Combine(tasks, AppConstants.ScheduledTaskName + ".xml")));
             string uninstaller = Path.Combine(install, AppConstants.UninstallExeName);
-            using (RegistryKey run = Registry.LocalMachine.OpenSubKey(RunKey))
+            using (RegistryKey run = Registry.LocalMachine.OpenSubKey(Host.RunKey))
                 Assert.Equal("\"" + Path.Combine(install, AppConstants.TrayExeName) + "\"", run.GetValue(AppConstants.RegistryRunValueName));
             using (RegistryKey key = Registry.LocalMachine.OpenSubKey(UninstallKey))
                 Assert.Equal("\"" + uninstaller + "\" /S", key.GetValue("QuietUninstallString"));
@@ -38,12 +36,11 @@ namespace DalmeRo.Tests
             Assert.Equal(0, Host.Run(uninstaller, "/S /PURGE", Path.GetTempPath()));
 
             Assert.False(File.Exists(Path.Combine(tasks, AppConstants.ScheduledTaskName + ".xml")));
-            using (RegistryKey run = Registry.LocalMachine.OpenSubKey(RunKey))
+            using (RegistryKey run = Registry.LocalMachine.OpenSubKey(Host.RunKey))
                 Assert.Null(run.GetValue(AppConstants.RegistryRunValueName));
             Assert.Null(Registry.LocalMachine.OpenSubKey(UninstallKey));
             Assert.False(Directory.Exists(data));
-            for (int i = 0; i < 40 && Directory.Exists(install); i++) Thread.Sleep(250);
-            Assert.False(Directory.Exists(install));
+            Host.AssertRemovedSoon(install);
         }
     }
 }

@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Threading;
 using DalmeRo.Common;
 using Microsoft.Win32;
 using Xunit;
@@ -10,7 +9,6 @@ namespace DalmeRo.Tests
     /// <summary>ScheduleHelper e o desinstalador com o stand-in de schtasks (e o de cmd.exe).</summary>
     public class ScheduleAndUninstallTests
     {
-        private const string RunKey = @"Software\Microsoft\Windows\CurrentVersion\Run";
 
         public ScheduleAndUninstallTests()
         {
@@ -47,7 +45,7 @@ namespace DalmeRo.Tests
             string msg;
             bool denied;
             Assert.True(ScheduleHelper.CreateOrUpdateTask(new ScheduleConfig { RunAsSystem = true }, null, out msg, out denied), msg);
-            using (RegistryKey run = Registry.CurrentUser.CreateSubKey(RunKey))
+            using (RegistryKey run = Registry.CurrentUser.CreateSubKey(Host.RunKey))
                 run.SetValue(AppConstants.RegistryRunValueName, "\"x\"");
 
             string install = Path.Combine(Host.NewDir(), "BRINENO Backup Total");
@@ -58,14 +56,13 @@ namespace DalmeRo.Tests
             Assert.Equal(0, Host.Run(Path.Combine(install, AppConstants.UninstallExeName), "/S /PURGE", Path.GetTempPath()));
 
             Assert.False(Directory.Exists(data));
-            using (RegistryKey run = Registry.CurrentUser.OpenSubKey(RunKey))
+            using (RegistryKey run = Registry.CurrentUser.OpenSubKey(Host.RunKey))
                 Assert.Null(run.GetValue(AppConstants.RegistryRunValueName));
             string nextRun, status;
             ScheduleConfig read;
             ScheduleHelper.QueryTaskInfo(out nextRun, out status, out read);
             Assert.Null(read);
-            for (int i = 0; i < 40 && Directory.Exists(install); i++) Thread.Sleep(250);
-            Assert.False(Directory.Exists(install));
+            Host.AssertRemovedSoon(install);
         }
     }
 }

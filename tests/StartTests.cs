@@ -11,13 +11,12 @@ namespace DalmeRo.Tests
 {
     public class StartTests
     {
-        private const string RunKey = @"Software\Microsoft\Windows\CurrentVersion\Run";
 
         [Fact]
         public void TrayStartsAndRegistersItsRunValue()
         {
             string data = Host.UseNewDataDir();
-            using (RegistryKey run = Registry.CurrentUser.CreateSubKey(RunKey))
+            using (RegistryKey run = Registry.CurrentUser.CreateSubKey(Host.RunKey))
                 run.DeleteValue(AppConstants.RegistryRunValueName, false);
 
             string exe = Path.Combine(Host.Bin, AppConstants.TrayExeName);
@@ -29,7 +28,7 @@ namespace DalmeRo.Tests
                     for (int i = 0; i < 60 && value == null; i++)
                     {
                         Thread.Sleep(500);
-                        using (RegistryKey run = Registry.CurrentUser.OpenSubKey(RunKey))
+                        using (RegistryKey run = Registry.CurrentUser.OpenSubKey(Host.RunKey))
                             value = run.GetValue(AppConstants.RegistryRunValueName);
                     }
                     Assert.Equal("\"" + exe + "\"", value);
