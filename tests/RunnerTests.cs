@@ -90,6 +90,7 @@ namespace DalmeRo.Tests
             BackupConfig cfg = Host.ConfigWithSource(src);
             cfg.Destination.Type = DestinationType.TailscaleNetworkShare;
             cfg.Destination.RemoteSharePath = @"\\127.0.0.1\Backups";
+            cfg.Destination.RemoteUsername = "backup";
             ConfigStore.Save(cfg);
             Directory.CreateDirectory(Path.Combine(work, @"\\127.0.0.1\Backups"));
 

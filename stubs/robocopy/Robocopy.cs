@@ -197,7 +197,7 @@ internal static class Robocopy
     private static string Row(string title, long[] values)
     {
         StringBuilder sb = new StringBuilder(title.PadLeft(10));
-        foreach (long v in values) sb.Append(v.ToString().PadLeft(10));
+        foreach (long v in values) sb.Append(" ").Append(v.ToString().PadLeft(9));
         return sb.ToString();
     }
 }

@@ -160,7 +160,7 @@ namespace DalmeRo.Tray
                     UpdateIdleIconAndNotify(st);
                 }
 
-                if (!string.IsNullOrEmpty(st.RunId)) 
+                if (!string.IsNullOrEmpty(st.RunId) && !st.IsRunning)
                 {
                     lastKnownRunId = st.RunId;
                 }
