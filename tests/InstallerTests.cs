@@ -26,7 +26,7 @@ namespace DalmeRo.Tests
                 Assert.True(File.Exists(Path.Combine(install, exe)), exe);
             ScheduleConfig sched = ConfigStore.Load().Schedule;
             Assert.Equal(new object[] { 7, 45, true }, new object[] { sched.Hour, sched.Minute, sched.RunAsSystem });
-            Assert.Contains("<StartBoundary>2026-01-01T07:45:00</StartBoundary>", File.ReadAllText(Path.Combine(tasks, AppConstants.ScheduledTaskName + ".xml")));
+            Assert.Contains("<StartBoundary>" + DateTime.Today.ToString("yyyy-MM-dd") + "T07:45:00</StartBoundary>", File.ReadAllText(Path.Combine(tasks, AppConstants.ScheduledTaskName + ".xml")));
             string uninstaller = Path.Combine(install, AppConstants.UninstallExeName);
             using (RegistryKey run = Registry.LocalMachine.OpenSubKey(Host.RunKey))
                 Assert.Equal("\"" + Path.Combine(install, AppConstants.TrayExeName) + "\"", run.GetValue(AppConstants.RegistryRunValueName));

@@ -43,13 +43,15 @@ namespace System.Management
         }
     }
 
-    public class ManagementObjectCollection
+    public class ManagementObjectCollection : IDisposable
     {
         private readonly List<ManagementObject> items;
 
         internal ManagementObjectCollection(List<ManagementObject> items) { this.items = items; }
 
         public ManagementObjectEnumerator GetEnumerator() { return new ManagementObjectEnumerator(items); }
+
+        public void Dispose() { }
 
         public class ManagementObjectEnumerator : IDisposable
         {

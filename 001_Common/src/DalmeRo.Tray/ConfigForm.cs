@@ -693,15 +693,16 @@ namespace DalmeRo.Tray
             ThreadPool.QueueUserWorkItem(delegate
             {
                 int exitCode = -1;
+                string startError = null;
                 try
                 {
                     using (Process p = Process.Start(new ProcessStartInfo(runnerPath, "--dry-run") { CreateNoWindow = true, UseShellExecute = false }))
                     {
-                        p.WaitForExit(120000);
+                        p.WaitForExit();
                         exitCode = p.ExitCode;
                     }
                 }
-                catch { }
+                catch (Exception ex) { startError = "Falha ao executar o motor de backup: " + ex.Message; }
 
                 BackupRunStatus st = StatusStore.Load();
                 try
@@ -712,7 +713,7 @@ namespace DalmeRo.Tray
                             btnDryRun.Enabled = true;
                             btnDryRun.Text = "🧪 Simular Backup (Dry-Run)";
                             MessageBox.Show(
-                                string.Format("Simulação finalizada (código {0}):\n\n{1}\n\nNenhum arquivo foi modificado no destino.", exitCode, st.LastSummary),
+                                string.Format("Simulação finalizada (código {0}):\n\n{1}\n\nNenhum arquivo foi modificado no destino.", exitCode, startError ?? st.LastSummary),
                                 "Resultado da Simulação (Dry-Run)", MessageBoxButtons.OK, exitCode == 0 ? MessageBoxIcon.Information : MessageBoxIcon.Warning);
                         });
                 }

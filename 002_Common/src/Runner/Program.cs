@@ -32,7 +32,7 @@ namespace DalmeRo.Runner
             }
 
             bool createdNew;
-            using (Mutex mutex = new Mutex(true, "BRINENO_Backup_Total_Runner_Mutex", out createdNew))
+            using (Mutex mutex = new Mutex(true, @"Global\" + AppConstants.RunnerMutexName, out createdNew))
             {
                 if (!createdNew)
                 {

@@ -68,6 +68,8 @@ namespace DalmeRo.Common
                 }
                 catch
                 {
+                    // Arquivo corrompido ou ilegível: guarda uma cópia antes que um Save o substitua
+                    try { File.Copy(path, path + ".bak", true); } catch { }
                     return new BackupConfig();
                 }
             }

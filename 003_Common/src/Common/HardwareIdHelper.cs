@@ -95,76 +95,86 @@ namespace DalmeRo.Common
                 // Consulta discos físicos
                 string diskQuery = "SELECT Index, DeviceID, Model, InterfaceType, MediaType, PNPDeviceID, SerialNumber, Size, Status FROM Win32_DiskDrive";
                 using (ManagementObjectSearcher diskSearcher = new ManagementObjectSearcher(diskQuery))
+                using (ManagementObjectCollection disks = diskSearcher.Get())
                 {
-                    foreach (ManagementObject diskObj in diskSearcher.Get())
+                    foreach (ManagementObject diskObj in disks)
                     {
-                        string model = SafeStr(diskObj["Model"]);
-                        string interfaceType = SafeStr(diskObj["InterfaceType"]);
-                        string mediaType = SafeStr(diskObj["MediaType"]);
-                        string pnpId = SafeStr(diskObj["PNPDeviceID"]);
-                        string serialNum = SafeStr(diskObj["SerialNumber"]);
-                        string statusStr = SafeStr(diskObj["Status"]);
-                        long size = SafeLong(diskObj["Size"]);
-                        int diskIndex = SafeInt(diskObj["Index"]);
-
-                        bool isUsb = interfaceType.Equals("USB", StringComparison.OrdinalIgnoreCase)
-                            || pnpId.StartsWith("USB", StringComparison.OrdinalIgnoreCase)
-                            || mediaType.IndexOf("External", StringComparison.OrdinalIgnoreCase) >= 0;
-
-                        // Se não incluímos discos internos, só prosseguimos para discos externos / USB
-                        if (!includeInternalNonSystem && !isUsb)
+                        try
                         {
-                            continue;
-                        }
+                            string model = SafeStr(diskObj["Model"]);
+                            string interfaceType = SafeStr(diskObj["InterfaceType"]);
+                            string mediaType = SafeStr(diskObj["MediaType"]);
+                            string pnpId = SafeStr(diskObj["PNPDeviceID"]);
+                            string serialNum = SafeStr(diskObj["SerialNumber"]);
+                            string statusStr = SafeStr(diskObj["Status"]);
+                            long size = SafeLong(diskObj["Size"]);
+                            int diskIndex = SafeInt(diskObj["Index"]);
 
-                        // Enumera partições deste disco para descobrir letras de unidades montadas
-                        foreach (ManagementObject partObj in diskObj.GetRelated("Win32_DiskPartition"))
-                        {
-                            using (partObj)
+                            bool isUsb = interfaceType.Equals("USB", StringComparison.OrdinalIgnoreCase)
+                                || pnpId.StartsWith("USB", StringComparison.OrdinalIgnoreCase)
+                                || mediaType.IndexOf("External", StringComparison.OrdinalIgnoreCase) >= 0;
+
+                            // Se não incluímos discos internos, só prosseguimos para discos externos / USB
+                            if (!includeInternalNonSystem && !isUsb)
                             {
-                                foreach (ManagementObject logicalObj in partObj.GetRelated("Win32_LogicalDisk"))
+                                continue;
+                            }
+
+                            // Enumera partições deste disco para descobrir letras de unidades montadas
+                            using (ManagementObjectCollection partitions = diskObj.GetRelated("Win32_DiskPartition"))
+                            {
+                                foreach (ManagementObject partObj in partitions)
                                 {
-                                    using (logicalObj)
+                                    using (partObj)
+                                    using (ManagementObjectCollection logicalDisks = partObj.GetRelated("Win32_LogicalDisk"))
                                     {
-                                        string driveLetter = SafeStr(logicalObj["DeviceID"]).ToUpperInvariant();
-                                        if (string.IsNullOrEmpty(driveLetter))
+                                        foreach (ManagementObject logicalObj in logicalDisks)
                                         {
-                                            continue;
+                                            using (logicalObj)
+                                            {
+                                                string driveLetter = SafeStr(logicalObj["DeviceID"]).ToUpperInvariant();
+                                                if (string.IsNullOrEmpty(driveLetter))
+                                                {
+                                                    continue;
+                                                }
+
+                                                bool isSystem = driveLetter.Equals(sysDrive, StringComparison.OrdinalIgnoreCase);
+
+                                                // Nunca incluímos a unidade de SO
+                                                if (isSystem)
+                                                {
+                                                    continue;
+                                                }
+
+                                                PhysicalDriveCandidate candidate = new PhysicalDriveCandidate();
+                                                candidate.DiskIndex = diskIndex;
+                                                candidate.Model = model;
+                                                candidate.InterfaceType = interfaceType;
+                                                candidate.MediaType = mediaType;
+                                                candidate.PNPDeviceID = pnpId;
+                                                candidate.SerialNumber = serialNum;
+                                                candidate.DiskSizeBytes = size;
+                                                candidate.SmartStatus = string.IsNullOrEmpty(statusStr) ? "OK" : statusStr;
+
+                                                candidate.DriveLetter = driveLetter;
+                                                candidate.VolumeLabel = SafeStr(logicalObj["VolumeName"]);
+                                                candidate.VolumeSerialNumber = SafeStr(logicalObj["VolumeSerialNumber"]);
+                                                candidate.FileSystem = SafeStr(logicalObj["FileSystem"]);
+                                                candidate.TotalSpaceBytes = SafeLong(logicalObj["Size"]);
+                                                candidate.FreeSpaceBytes = SafeLong(logicalObj["FreeSpace"]);
+                                                candidate.IsSystemDrive = isSystem;
+                                                candidate.IsExternalOrUsb = isUsb;
+                                                candidate.DirtyBitSet = GetDirtyBit(driveLetter);
+
+                                                candidates.Add(candidate);
+                                            }
                                         }
-
-                                        bool isSystem = driveLetter.Equals(sysDrive, StringComparison.OrdinalIgnoreCase);
-
-                                        // Nunca incluímos a unidade de SO
-                                        if (isSystem)
-                                        {
-                                            continue;
-                                        }
-
-                                        PhysicalDriveCandidate candidate = new PhysicalDriveCandidate();
-                                        candidate.DiskIndex = diskIndex;
-                                        candidate.Model = model;
-                                        candidate.InterfaceType = interfaceType;
-                                        candidate.MediaType = mediaType;
-                                        candidate.PNPDeviceID = pnpId;
-                                        candidate.SerialNumber = serialNum;
-                                        candidate.DiskSizeBytes = size;
-                                        candidate.SmartStatus = string.IsNullOrEmpty(statusStr) ? "OK" : statusStr;
-
-                                        candidate.DriveLetter = driveLetter;
-                                        candidate.VolumeLabel = SafeStr(logicalObj["VolumeName"]);
-                                        candidate.VolumeSerialNumber = SafeStr(logicalObj["VolumeSerialNumber"]);
-                                        candidate.FileSystem = SafeStr(logicalObj["FileSystem"]);
-                                        candidate.TotalSpaceBytes = SafeLong(logicalObj["Size"]);
-                                        candidate.FreeSpaceBytes = SafeLong(logicalObj["FreeSpace"]);
-                                        candidate.IsSystemDrive = isSystem;
-                                        candidate.IsExternalOrUsb = isUsb;
-                                        candidate.DirtyBitSet = GetDirtyBit(driveLetter);
-
-                                        candidates.Add(candidate);
                                     }
                                 }
                             }
                         }
+                        catch { /* falha do WMI neste disco: segue para os demais */ }
+                        finally { diskObj.Dispose(); }
                     }
                 }
             }
@@ -298,12 +308,16 @@ namespace DalmeRo.Common
                 string escapedLetter = letter.Replace("\\", "\\\\").Replace("'", "\\'");
                 string query = string.Format("SELECT DirtyBitSet FROM Win32_Volume WHERE DriveLetter = '{0}'", escapedLetter);
                 using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(query))
+                using (ManagementObjectCollection volumes = searcher.Get())
                 {
-                    foreach (ManagementObject mo in searcher.Get())
+                    foreach (ManagementObject mo in volumes)
                     {
-                        if (mo["DirtyBitSet"] != null)
+                        using (mo)
                         {
-                            return Convert.ToBoolean(mo["DirtyBitSet"]);
+                            if (mo["DirtyBitSet"] != null)
+                            {
+                                return Convert.ToBoolean(mo["DirtyBitSet"]);
+                            }
                         }
                     }
                 }

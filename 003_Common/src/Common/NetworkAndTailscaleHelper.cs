@@ -146,7 +146,10 @@ namespace DalmeRo.Common
 
                         using (Process p = Process.Start(psi))
                         {
-                            p.WaitForExit(15000); // espera max 15 seg
+                            if (!p.WaitForExit(15000)) // espera max 15 seg
+                            {
+                                try { p.Kill(); } catch { }
+                            }
                         }
 
                         // aguardar estabelecimento do túnel VPN
@@ -191,22 +194,24 @@ namespace DalmeRo.Common
                 return false;
             }
 
-            // efetuar autenticação via comando net use
+            // efetuar autenticação via comando net use (senha "*": lida da entrada padrão, fora da linha de comando)
             try
             {
-                string arguments = string.Format("use {0} {1} /USER:{2} /PERSISTENT:NO", 
+                string arguments = string.Format("use {0} * /USER:{1} /PERSISTENT:NO", 
                     QuoteArgument(shareRoot), 
-                    QuoteArgument(password ?? ""), 
                     QuoteArgument(username));
 
                 ProcessStartInfo psi = new ProcessStartInfo("net.exe", arguments);
                 psi.CreateNoWindow = true;
                 psi.UseShellExecute = false;
+                psi.RedirectStandardInput = true;
                 psi.RedirectStandardOutput = true;
                 psi.RedirectStandardError = true;
 
                 using (Process p = Process.Start(psi))
                 {
+                    p.StandardInput.WriteLine(password ?? "");
+                    p.StandardInput.Close();
                     string stdout = p.StandardError.ReadToEnd();
                     p.WaitForExit(8000);
                     if (p.ExitCode == 0)

@@ -28,9 +28,10 @@ namespace DalmeRo.Common
                 byte[] protectedBytes = ProtectedData.Protect(plainBytes, Entropy, DataProtectionScope.LocalMachine);
                 return Convert.ToBase64String(protectedBytes);
             }
-            catch
+            catch (Exception ex)
             {
-                return "";
+                // Não devolve "" no lugar do segredo: quem chama gravaria uma senha vazia
+                throw new CryptographicException("Falha ao proteger o segredo (DPAPI): " + ex.Message, ex);
             }
         }
 

@@ -198,22 +198,31 @@ namespace DalmeRo.Tray
                         }
                     }
 
-                    int localDmpCount = 0;
-                    string localDmpFolder = @"C:\Windows\Minidump";
-                    if (Directory.Exists(localDmpFolder))
+                    try
                     {
-                        localDmpCount = Directory.GetFiles(localDmpFolder, "*.dmp").Length;
-                    }
+                        int localDmpCount = 0;
+                        string localDmpFolder = @"C:\Windows\Minidump";
+                        if (Directory.Exists(localDmpFolder))
+                        {
+                            localDmpCount = Directory.GetFiles(localDmpFolder, "*.dmp").Length;
+                        }
 
-                    if (localDmpCount == 0)
-                    {
-                        locBsod = "✓ 0 Minidumps / Nenhum BSOD detectado";
-                        locBsodColor = Color.FromArgb(0, 140, 40);
+                        if (localDmpCount == 0)
+                        {
+                            locBsod = "✓ 0 Minidumps / Nenhum BSOD detectado";
+                            locBsodColor = Color.FromArgb(0, 140, 40);
+                        }
+                        else
+                        {
+                            locBsod = $"⚠️ {localDmpCount} arquivo(s) .dmp em C:\\Windows\\Minidump";
+                            locBsodColor = Color.OrangeRed;
+                        }
                     }
-                    else
+                    catch
                     {
-                        locBsod = $"⚠️ {localDmpCount} arquivo(s) .dmp em C:\\Windows\\Minidump";
-                        locBsodColor = Color.OrangeRed;
+                        // Sem permissão de leitura na pasta (monitor sem elevação): segue para os discos
+                        locBsod = "Sem acesso a C:\\Windows\\Minidump";
+                        locBsodColor = Color.Gray;
                     }
 
                     System.Text.StringBuilder sbDisksLoc = new System.Text.StringBuilder();

@@ -222,11 +222,13 @@ namespace DalmeRo.Tray
                     {
                         try
                         {
-                            Process p = Process.GetProcessById(pid);
-                            if (p != null && !p.HasExited && p.ProcessName.IndexOf("BRINENOBackupRunner", StringComparison.OrdinalIgnoreCase) >= 0)
+                            using (Process p = Process.GetProcessById(pid))
                             {
-                                runnerPid = pid;
-                                return true;
+                                if (p != null && !p.HasExited && p.ProcessName.IndexOf("BRINENOBackupRunner", StringComparison.OrdinalIgnoreCase) >= 0)
+                                {
+                                    runnerPid = pid;
+                                    return true;
+                                }
                             }
                         }
                         catch { try { File.Delete(flagFile); } catch {} }
@@ -234,7 +236,9 @@ namespace DalmeRo.Tray
                 }
 
                 Process[] procs = Process.GetProcessesByName("BRINENOBackupRunner");
-                if (procs.Length > 0) { runnerPid = procs[0].Id; return true; }
+                if (procs.Length > 0) runnerPid = procs[0].Id;
+                foreach (Process proc in procs) proc.Dispose();
+                if (procs.Length > 0) return true;
             }
             catch {}
             return false;
@@ -307,10 +311,16 @@ namespace DalmeRo.Tray
                         psi.WindowStyle = ProcessWindowStyle.Hidden;
                         using (var p = Process.Start(psi))
                         {
-                            p.WaitForExit(8000);
+                            killed = p.WaitForExit(8000) && p.ExitCode == 0;
                         }
                     }
                     catch {}
+                }
+
+                if (!killed)
+                {
+                    MessageBox.Show("Não foi possível interromper o backup em andamento (PID " + pid + ").", "BRINENO Backup Total", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                    return;
                 }
 
                 try { File.Delete(AppConstants.GetRunningFlagPath()); } catch {}

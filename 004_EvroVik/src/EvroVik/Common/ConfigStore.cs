@@ -20,9 +20,10 @@ namespace DalmeRo.Common
                 byte[] cipherBytes = ProtectedData.Protect(plainBytes, Entropy, DataProtectionScope.LocalMachine);
                 return Convert.ToBase64String(cipherBytes);
             }
-            catch
+            catch (Exception ex)
             {
-                return "";
+                // Do not return "" for the secret: the caller would store a blank password
+                throw new CryptographicException("Falha ao proteger o segredo (DPAPI): " + ex.Message, ex);
             }
         }
 
@@ -87,7 +88,8 @@ namespace DalmeRo.Common
                 }
                 catch
                 {
-                    // If corrupted, return default config to avoid crash and allow reconfig
+                    // If corrupted, keep a copy (a later Save replaces the file), then return default config to avoid crash and allow reconfig
+                    try { File.Copy(path, path + ".bak", true); } catch { }
                     return new BackupConfig();
                 }
             }
@@ -129,7 +131,9 @@ namespace DalmeRo.Common
             for (int i = 0; i < json.Length; i++)
             {
                 char ch = json[i];
-                if (ch == '"' && (i == 0 || json[i - 1] != '\\'))
+                int backslashes = 0;
+                while (backslashes < i && json[i - 1 - backslashes] == '\\') backslashes++;
+                if (ch == '"' && backslashes % 2 == 0)
                 {
                     inQuotes = !inQuotes;
                     sb.Append(ch);

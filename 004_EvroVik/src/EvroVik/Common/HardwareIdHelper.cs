@@ -88,71 +88,77 @@ namespace DalmeRo.Common
             {
                 string wmiQuery = "SELECT Index, DeviceID, Model, InterfaceType, MediaType, PNPDeviceID, SerialNumber, Size, Status FROM Win32_DiskDrive";
                 using (ManagementObjectSearcher diskSearcher = new ManagementObjectSearcher(wmiQuery))
+                using (ManagementObjectCollection disks = diskSearcher.Get())
                 {
-                    foreach (ManagementObject diskObj in diskSearcher.Get())
+                    foreach (ManagementObject diskObj in disks)
                     {
-                        string deviceID = SafeStr(diskObj["DeviceID"]);
-                        string model = SafeStr(diskObj["Model"]);
-                        string interfaceType = SafeStr(diskObj["InterfaceType"]);
-                        string mediaType = SafeStr(diskObj["MediaType"]);
-                        string pnp = SafeStr(diskObj["PNPDeviceID"]);
-                        string serial = SafeStr(diskObj["SerialNumber"]);
-                        string status = SafeStr(diskObj["Status"]);
-                        long diskSize = SafeLong(diskObj["Size"]);
-                        int diskIndex = SafeInt(diskObj["Index"]);
-
-                        bool isUsb = interfaceType.Equals("USB", StringComparison.OrdinalIgnoreCase) ||
-                                     pnp.StartsWith("USB", StringComparison.OrdinalIgnoreCase) ||
-                                     mediaType.IndexOf("External", StringComparison.OrdinalIgnoreCase) >= 0;
-
-                        if (!includeInternalNonSystem && !isUsb)
+                        try
                         {
-                            continue;
-                        }
+                            string deviceID = SafeStr(diskObj["DeviceID"]);
+                            string model = SafeStr(diskObj["Model"]);
+                            string interfaceType = SafeStr(diskObj["InterfaceType"]);
+                            string mediaType = SafeStr(diskObj["MediaType"]);
+                            string pnp = SafeStr(diskObj["PNPDeviceID"]);
+                            string serial = SafeStr(diskObj["SerialNumber"]);
+                            string status = SafeStr(diskObj["Status"]);
+                            long diskSize = SafeLong(diskObj["Size"]);
+                            int diskIndex = SafeInt(diskObj["Index"]);
 
-                        // È possível que um disco físico tenha múltiplas partições/volumes
-                        foreach (ManagementObject partition in diskObj.GetRelated("Win32_DiskPartition"))
-                        {
-                            try
+                            bool isUsb = interfaceType.Equals("USB", StringComparison.OrdinalIgnoreCase) ||
+                                         pnp.StartsWith("USB", StringComparison.OrdinalIgnoreCase) ||
+                                         mediaType.IndexOf("External", StringComparison.OrdinalIgnoreCase) >= 0;
+
+                            if (!includeInternalNonSystem && !isUsb)
                             {
-                                foreach (ManagementObject logicalDisk in partition.GetRelated("Win32_LogicalDisk"))
-                                {
-                                    try
-                                    {
-                                        string driveLetter = SafeStr(logicalDisk["DeviceID"]).ToUpperInvariant();
-                                        if (string.IsNullOrEmpty(driveLetter)) continue;
-
-                                        // Skip system C: always
-                                        bool isSys = driveLetter.Equals(sysDrive, StringComparison.OrdinalIgnoreCase);
-                                        if (isSys) continue;
-
-                                        var candidate = new PhysicalDriveCandidate
-                                        {
-                                            DiskIndex = diskIndex,
-                                            Model = model,
-                                            InterfaceType = interfaceType,
-                                            MediaType = mediaType,
-                                            PNPDeviceID = pnp,
-                                            SerialNumber = serial,
-                                            DiskSizeBytes = diskSize,
-                                            SmartStatus = string.IsNullOrEmpty(status) ? "OK" : status,
-                                            DriveLetter = driveLetter,
-                                            VolumeLabel = SafeStr(logicalDisk["VolumeName"]),
-                                            VolumeSerialNumber = SafeStr(logicalDisk["VolumeSerialNumber"]),
-                                            FileSystem = SafeStr(logicalDisk["FileSystem"]),
-                                            TotalSpaceBytes = SafeLong(logicalDisk["Size"]),
-                                            FreeSpaceBytes = SafeLong(logicalDisk["FreeSpace"]),
-                                            IsSystemDrive = isSys,
-                                            IsExternalOrUsb = isUsb,
-                                            DirtyBitSet = GetDirtyBit(driveLetter)
-                                        };
-                                        candidates.Add(candidate);
-                                    }
-                                    finally { logicalDisk.Dispose(); }
-                                }
+                                continue;
                             }
-                            finally { partition.Dispose(); }
+
+                            // È possível que um disco físico tenha múltiplas partições/volumes
+                            foreach (ManagementObject partition in diskObj.GetRelated("Win32_DiskPartition"))
+                            {
+                                try
+                                {
+                                    foreach (ManagementObject logicalDisk in partition.GetRelated("Win32_LogicalDisk"))
+                                    {
+                                        try
+                                        {
+                                            string driveLetter = SafeStr(logicalDisk["DeviceID"]).ToUpperInvariant();
+                                            if (string.IsNullOrEmpty(driveLetter)) continue;
+
+                                            // Skip system C: always
+                                            bool isSys = driveLetter.Equals(sysDrive, StringComparison.OrdinalIgnoreCase);
+                                            if (isSys) continue;
+
+                                            var candidate = new PhysicalDriveCandidate
+                                            {
+                                                DiskIndex = diskIndex,
+                                                Model = model,
+                                                InterfaceType = interfaceType,
+                                                MediaType = mediaType,
+                                                PNPDeviceID = pnp,
+                                                SerialNumber = serial,
+                                                DiskSizeBytes = diskSize,
+                                                SmartStatus = string.IsNullOrEmpty(status) ? "OK" : status,
+                                                DriveLetter = driveLetter,
+                                                VolumeLabel = SafeStr(logicalDisk["VolumeName"]),
+                                                VolumeSerialNumber = SafeStr(logicalDisk["VolumeSerialNumber"]),
+                                                FileSystem = SafeStr(logicalDisk["FileSystem"]),
+                                                TotalSpaceBytes = SafeLong(logicalDisk["Size"]),
+                                                FreeSpaceBytes = SafeLong(logicalDisk["FreeSpace"]),
+                                                IsSystemDrive = isSys,
+                                                IsExternalOrUsb = isUsb,
+                                                DirtyBitSet = GetDirtyBit(driveLetter)
+                                            };
+                                            candidates.Add(candidate);
+                                        }
+                                        finally { logicalDisk.Dispose(); }
+                                    }
+                                }
+                                finally { partition.Dispose(); }
+                            }
                         }
+                        catch { /* falha do WMI neste disco: segue para os demais */ }
+                        finally { diskObj.Dispose(); }
                     }
                 }
             }
@@ -258,13 +264,18 @@ namespace DalmeRo.Common
                 string escapedLetter = letter.Replace("\\", "\\\\").Replace("'", "\\'");
                 string wmiQuery = string.Format("SELECT DirtyBitSet FROM Win32_Volume WHERE DriveLetter = '{0}'", escapedLetter);
                 using (ManagementObjectSearcher v = new ManagementObjectSearcher(wmiQuery))
+                using (ManagementObjectCollection volumes = v.Get())
                 {
-                    foreach (ManagementObject obj in v.Get())
+                    foreach (ManagementObject obj in volumes)
                     {
-                        if (obj["DirtyBitSet"] != null)
+                        try
                         {
-                            return Convert.ToBoolean(obj["DirtyBitSet"]);
+                            if (obj["DirtyBitSet"] != null)
+                            {
+                                return Convert.ToBoolean(obj["DirtyBitSet"]);
+                            }
                         }
+                        finally { obj.Dispose(); }
                     }
                 }
             }

@@ -133,7 +133,10 @@ namespace DalmeRo.Common
 
                         using (Process p = Process.Start(psi))
                         {
-                            p.WaitForExit(15000); // Aguarda até 15 seg
+                            if (!p.WaitForExit(15000)) // Aguarda até 15 seg
+                            {
+                                try { p.Kill(); } catch { }
+                            }
                         }
                         // Aguarda 4 segundos para o roteamento Tailscale se estabilizar
                         System.Threading.Thread.Sleep(4000);
@@ -176,15 +179,19 @@ namespace DalmeRo.Common
 
             try
             {
-                string args = string.Format(@"use ""{0}"" ""{1}"" /USER:""{2}"" /PERSISTENT:NO", EscapeArgument(shareRoot), EscapeArgument(password ?? ""), EscapeArgument(username));
+                // Senha "*": o net.exe a lê da entrada padrão, fora da linha de comando
+                string args = string.Format(@"use ""{0}"" * /USER:""{1}"" /PERSISTENT:NO", EscapeArgument(shareRoot), EscapeArgument(username));
                 ProcessStartInfo psi = new ProcessStartInfo("net.exe", args);
                 psi.CreateNoWindow = true;
                 psi.UseShellExecute = false;
+                psi.RedirectStandardInput = true;
                 psi.RedirectStandardOutput = true;
                 psi.RedirectStandardError = true;
 
                 using (Process p = Process.Start(psi))
                 {
+                    p.StandardInput.WriteLine(password ?? "");
+                    p.StandardInput.Close();
                     string err = p.StandardError.ReadToEnd();
                     p.WaitForExit(8000);
                     if (p.ExitCode == 0)

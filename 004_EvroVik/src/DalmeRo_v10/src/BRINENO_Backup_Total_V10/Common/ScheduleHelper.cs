@@ -198,7 +198,7 @@ namespace DalmeRo.Common
         private static string BuildTaskXml(ScheduleConfig sched, string runnerExePath)
         {
             // Compõe StartBoundary em formato local (sem DateTimeOffset)
-            string boundary = string.Format("2026-01-01T{0:D2}:{1:D2}:00", sched.Hour, sched.Minute);
+            string boundary = string.Format("{0}T{1:D2}:{2:D2}:00", DateTime.Today.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture), sched.Hour, sched.Minute);
 
             // Configurações específicas do modo de execução
             string principalXml;

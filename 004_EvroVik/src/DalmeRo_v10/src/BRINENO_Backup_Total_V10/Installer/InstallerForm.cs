@@ -46,6 +46,8 @@ namespace DalmeRo.Installer
 
             btnInstall.Click += OnInstall;
             btnClose.Click += (s, e) => Close();
+            // Durante a instalação (Fechar desativado) o X da janela também não fecha: o passo em curso ainda escreve nela
+            FormClosing += (s, e) => e.Cancel = !btnClose.Enabled && e.CloseReason == CloseReason.UserClosing;
 
             Controls.AddRange(new Control[] { lblTitle, lblDir, txtInstallDir, lblTime, numHour, lblSep, numMinute, chkServerMode, chkDesktopShortcut, chkLaunchAfter, txtLog, btnInstall, btnClose });
         }
