@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Runtime.InteropServices;
 using DalmeRo.Common;
 using Xunit;
 
@@ -58,6 +59,45 @@ namespace DalmeRo.Tests
         {
             for (int i = 0; i < 40 && Directory.Exists(dir); i++) System.Threading.Thread.Sleep(250);
             Assert.False(Directory.Exists(dir));
+        }
+
+        /// <summary>Roda um comando do host e devolve o que ele escreveu.</summary>
+        public static string Output(string file, string args)
+        {
+            ProcessStartInfo psi = new ProcessStartInfo(file, args) { UseShellExecute = false, RedirectStandardOutput = true };
+            using (Process p = Process.Start(psi))
+            {
+                string output = p.StandardOutput.ReadToEnd();
+                p.WaitForExit();
+                return output;
+            }
+        }
+
+        [StructLayout(LayoutKind.Sequential, Size = 192)]
+        private struct XClientMessageEvent
+        {
+            public int type;
+            public IntPtr serial;
+            public int send_event;
+            public IntPtr display, window, message_type;
+            public int format;
+            public IntPtr data0, data1;
+        }
+
+        [DllImport("libX11.so.6")] private static extern IntPtr XOpenDisplay(IntPtr name);
+        [DllImport("libX11.so.6")] private static extern IntPtr XInternAtom(IntPtr display, string name, bool onlyIfExists);
+        [DllImport("libX11.so.6")] private static extern int XSendEvent(IntPtr display, IntPtr window, bool propagate, IntPtr mask, ref XClientMessageEvent ev);
+        [DllImport("libX11.so.6")] private static extern int XCloseDisplay(IntPtr display);
+
+        /// <summary>O X da barra de título: manda à janela WM_DELETE_WINDOW (sob Xvfb não há gerenciador de janelas).</summary>
+        public static void RequestClose(string windowId)
+        {
+            IntPtr display = XOpenDisplay(IntPtr.Zero);
+            XClientMessageEvent ev = new XClientMessageEvent { type = 33, display = display, window = new IntPtr(long.Parse(windowId)), format = 32 };
+            ev.message_type = XInternAtom(display, "WM_PROTOCOLS", false);
+            ev.data0 = XInternAtom(display, "WM_DELETE_WINDOW", false);
+            XSendEvent(display, ev.window, false, IntPtr.Zero, ref ev);
+            XCloseDisplay(display);
         }
 
         public static int Runner(string args, string workDir, IDictionary<string, string> env = null)

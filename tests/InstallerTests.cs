@@ -1,5 +1,8 @@
 using System;
+using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
+using System.Threading;
 using DalmeRo.Common;
 using Microsoft.Win32;
 using Xunit;
@@ -40,6 +43,43 @@ namespace DalmeRo.Tests
                 Assert.Null(run.GetValue(AppConstants.RegistryRunValueName));
             Assert.Null(Registry.LocalMachine.OpenSubKey(UninstallKey));
             Assert.False(Directory.Exists(data));
+            Host.AssertRemovedSoon(install);
+        }
+
+        [Fact]
+        public void WindowStaysOpenWhileInstalling()
+        {
+            string data = Host.UseNewDataDir();
+            string root = Path.GetDirectoryName(data);
+            Environment.SetEnvironmentVariable("SCHTASKS_STUB_DIR", Path.Combine(root, "tasks"));
+            string install = Path.Combine(root, "Programa");
+            // schtasks lento: a instalação passa 3 s no registro da tarefa
+            string slow = Path.Combine(root, "slow", "schtasks.exe");
+            Directory.CreateDirectory(Path.GetDirectoryName(slow));
+            File.WriteAllText(slow, "#!/usr/bin/env bash\nsleep 3; exec mono \"" + Path.Combine(Host.Bin, "..", "stubs", "schtasks.exe") + "\" \"$@\"\n");
+            Host.Output("chmod", "+x \"" + slow + "\"");
+            var env = new Dictionary<string, string> { { "PATH", Path.GetDirectoryName(slow) + ":" + Environment.GetEnvironmentVariable("PATH") } };
+
+            using (Process setup = Host.Start(Path.Combine(Host.Bin, "BRINENO_Backup_Total_Setup.exe"), "\"/DIR=" + install + "\" /SERVERMODE /NODESKTOP /NOSTART", root, env))
+            {
+                try
+                {
+                    string window = Host.Output("timeout", "60 xdotool search --sync --name ^Instalador").Trim();
+                    Host.Output("xdotool", "mousemove --window " + window + " 409 446 click 1");
+                    Thread.Sleep(1000);
+                    Host.RequestClose(window);
+
+                    string log = Path.Combine(data, "backup_execution.log");
+                    for (int i = 0; i < 60 && !(File.Exists(log) && File.ReadAllText(log).Contains("instalado com sucesso")); i++) Thread.Sleep(250);
+                    Assert.Contains("instalado com sucesso", File.ReadAllText(log));
+                    Assert.False(setup.HasExited);
+                }
+                finally
+                {
+                    if (!setup.HasExited) setup.Kill();
+                }
+            }
+            Assert.Equal(0, Host.Run(Path.Combine(install, AppConstants.UninstallExeName), "/S /PURGE", Path.GetTempPath()));
             Host.AssertRemovedSoon(install);
         }
     }

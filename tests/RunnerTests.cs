@@ -1,3 +1,6 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
@@ -91,21 +94,31 @@ namespace DalmeRo.Tests
             cfg.Destination.Type = DestinationType.TailscaleNetworkShare;
             cfg.Destination.RemoteSharePath = @"\\127.0.0.1\Backups";
             cfg.Destination.RemoteUsername = "backup";
+            cfg.Destination.EncryptedRemotePassword = SecretCrypto.ProtectString("s3nha forte");
             ConfigStore.Save(cfg);
             Directory.CreateDirectory(Path.Combine(work, @"\\127.0.0.1\Backups"));
 
             Assert.Equal(3, Host.Runner("--run", work));
 
+            // Um net.exe à frente no PATH anota a linha de comando e a entrada padrão e repassa ao stand-in
+            string rec = Host.NewDir();
+            File.WriteAllText(Path.Combine(rec, "net.exe"), "#!/usr/bin/env bash\nd=$(dirname \"$0\"); echo \"$*\" > \"$d/args\"; tee \"$d/stdin\" | \""
+                + Path.Combine(Host.Bin, "..", "stubs", "net.exe") + "\" \"$@\"\n");
+            Process.Start("chmod", "+x \"" + Path.Combine(rec, "net.exe") + "\"").WaitForExit();
+            var path = new Dictionary<string, string> { { "PATH", rec + ":" + Environment.GetEnvironmentVariable("PATH") } };
+
             TcpListener smb = new TcpListener(IPAddress.Loopback, 445);
             smb.Start();
             try
             {
-                Assert.Equal(0, Host.Runner("--run", work));
+                Assert.Equal(0, Host.Runner("--run", work, path));
             }
             finally
             {
                 smb.Stop();
             }
+            Assert.DoesNotContain("s3nha", File.ReadAllText(Path.Combine(rec, "args")));
+            Assert.Equal("s3nha forte", File.ReadAllText(Path.Combine(rec, "stdin")).TrimEnd());
             Assert.Equal("hello", File.ReadAllText(Path.Combine(work, @"\\127.0.0.1\Backups", "BRINENO_Backup_Total", "Dados", "a.txt")));
         }
 
