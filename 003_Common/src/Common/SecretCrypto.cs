@@ -28,10 +28,9 @@ namespace DalmeRo.Common
                 byte[] protectedBytes = ProtectedData.Protect(plainBytes, Entropy, DataProtectionScope.LocalMachine);
                 return Convert.ToBase64String(protectedBytes);
             }
-            catch (Exception ex)
+            catch
             {
-                // Não devolve "" no lugar do segredo: quem chama gravaria uma senha vazia
-                throw new CryptographicException("Falha ao proteger o segredo (DPAPI): " + ex.Message, ex);
+                return "";
             }
         }
 

@@ -20,10 +20,9 @@ namespace DalmeRo.Common
                 byte[] cipherBytes = ProtectedData.Protect(plainBytes, Entropy, DataProtectionScope.LocalMachine);
                 return Convert.ToBase64String(cipherBytes);
             }
-            catch (Exception ex)
+            catch
             {
-                // Do not return "" for the secret: the caller would store a blank password
-                throw new CryptographicException("Falha ao proteger o segredo (DPAPI): " + ex.Message, ex);
+                return "";
             }
         }
 
