@@ -64,7 +64,8 @@ namespace DalmeRo.Tests
             {
                 try
                 {
-                    string window = Host.Output("timeout", "60 xdotool search --sync --name ^Instalador").Trim();
+                    string window = Host.Output("timeout", "60 xdotool search --sync --onlyvisible --name ^Instalador").Trim();
+                    Thread.Sleep(1000);
                     Host.Output("xdotool", "mousemove --window " + window + " 409 446 click 1");
                     Thread.Sleep(1000);
                     Host.RequestClose(window);
