@@ -19,6 +19,7 @@ namespace DalmeRo.Tests
         public const string RunKey = @"Software\Microsoft\Windows\CurrentVersion\Run";
 
         public static readonly string Bin = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "bin"));
+        public static readonly string Stubs = Path.GetFullPath(Path.Combine(Bin, "..", "stubs"));
 
         public static string NewDir()
         {
@@ -71,6 +72,16 @@ namespace DalmeRo.Tests
                 p.WaitForExit();
                 return output;
             }
+        }
+
+        /// <summary>Um script bash NAME numa pasta nova (dir) à frente do PATH: devolve o ambiente dos filhos com esse PATH.</summary>
+        public static IDictionary<string, string> ScriptFirstInPath(string name, string body, out string dir)
+        {
+            dir = NewDir();
+            string file = Path.Combine(dir, name);
+            File.WriteAllText(file, "#!/usr/bin/env bash\n" + body + "\n");
+            Output("chmod", "+x \"" + file + "\"");
+            return new Dictionary<string, string> { { "PATH", dir + ":" + Environment.GetEnvironmentVariable("PATH") } };
         }
 
         [StructLayout(LayoutKind.Sequential, Size = 192)]

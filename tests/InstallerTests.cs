@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Threading;
@@ -54,11 +53,7 @@ namespace DalmeRo.Tests
             Environment.SetEnvironmentVariable("SCHTASKS_STUB_DIR", Path.Combine(root, "tasks"));
             string install = Path.Combine(root, "Programa");
             // schtasks lento: a instalação passa 3 s no registro da tarefa
-            string slow = Path.Combine(root, "slow", "schtasks.exe");
-            Directory.CreateDirectory(Path.GetDirectoryName(slow));
-            File.WriteAllText(slow, "#!/usr/bin/env bash\nsleep 3; exec mono \"" + Path.Combine(Host.Bin, "..", "stubs", "schtasks.exe") + "\" \"$@\"\n");
-            Host.Output("chmod", "+x \"" + slow + "\"");
-            var env = new Dictionary<string, string> { { "PATH", Path.GetDirectoryName(slow) + ":" + Environment.GetEnvironmentVariable("PATH") } };
+            var env = Host.ScriptFirstInPath("schtasks.exe", "sleep 3; exec mono \"" + Path.Combine(Host.Stubs, "schtasks.exe") + "\" \"$@\"", out _);
 
             using (Process setup = Host.Start(Path.Combine(Host.Bin, "BRINENO_Backup_Total_Setup.exe"), "\"/DIR=" + install + "\" /SERVERMODE /NODESKTOP /NOSTART", root, env))
             {

@@ -1,6 +1,3 @@
-using System;
-using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
@@ -101,11 +98,9 @@ namespace DalmeRo.Tests
             Assert.Equal(3, Host.Runner("--run", work));
 
             // Um net.exe à frente no PATH anota a linha de comando e a entrada padrão e repassa ao stand-in
-            string rec = Host.NewDir();
-            File.WriteAllText(Path.Combine(rec, "net.exe"), "#!/usr/bin/env bash\nd=$(dirname \"$0\"); echo \"$*\" > \"$d/args\"; tee \"$d/stdin\" | \""
-                + Path.Combine(Host.Bin, "..", "stubs", "net.exe") + "\" \"$@\"\n");
-            Process.Start("chmod", "+x \"" + Path.Combine(rec, "net.exe") + "\"").WaitForExit();
-            var path = new Dictionary<string, string> { { "PATH", rec + ":" + Environment.GetEnvironmentVariable("PATH") } };
+            string rec;
+            var path = Host.ScriptFirstInPath("net.exe", "d=$(dirname \"$0\"); echo \"$*\" > \"$d/args\"; tee \"$d/stdin\" | \""
+                + Path.Combine(Host.Stubs, "net.exe") + "\" \"$@\"", out rec);
 
             TcpListener smb = new TcpListener(IPAddress.Loopback, 445);
             smb.Start();
